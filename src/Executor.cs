@@ -78,7 +78,6 @@ namespace MSBPM
             FileInfo info = new FileInfo(file);
             ProcessStartInfo start = new ProcessStartInfo(file);
             start.UseShellExecute = false;
-            start.LoadUserProfile = false;
             start.RedirectStandardOutput = true;
             start.RedirectStandardError = true;
             // The working directory is set to the tool's own folder so that relative files next to
