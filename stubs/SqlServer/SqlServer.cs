@@ -4,7 +4,6 @@
 // program's catalogue query answered from a catalogue file, an error for anything else.
 // Usage: SqlServer <port> <user> <password> <catalogue file>
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
