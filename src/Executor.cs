@@ -35,9 +35,9 @@ namespace MSBPM
                     return;
                 }
                 // otherwise...
-                try
+                foreach (String budg in budgs)
                 {
-                    foreach (String budg in budgs)
+                    try
                     {
                         FileInfo budit = new FileInfo(budg);
                         // A retention of 0 deletes every matching file older than the present
@@ -52,12 +52,12 @@ namespace MSBPM
                            
                         }
                     }
-                }
-                catch (IOException ioe)
-                {
-                    String message = "Error veryfing old entries for deletion.";
-                    Console.Error.WriteLine(message + ioe.StackTrace);
-                    log.Error(message, ioe);
+                    catch (Exception ioe) when (ioe is IOException || ioe is UnauthorizedAccessException)
+                    {
+                        String message = "Error veryfing old entries for deletion.";
+                        Console.Error.WriteLine(message + ioe.StackTrace);
+                        log.Error(message, ioe);
+                    }
                 }
             }
             else

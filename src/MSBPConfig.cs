@@ -96,11 +96,11 @@ namespace MSBPM
             this.msbpExecutable = location;
             this.model = model;
 
-            // DBNAME is replaced before DATE, so a date format whose output contains "DBNAME" is
-            // not substituted again. With naming "DBNAME_DATE", model "sales" and format
+            // DATE is replaced before DBNAME, so a database name that contains "DATE" is not
+            // substituted again. With naming "DBNAME_DATE", model "sales" and format
             // "yyyyMMdd", the result is "sales_20240131".
-            this.naming = naming.Replace("DBNAME", model).Replace("DATE",nowFormatted);
-            this.destination = destination.Replace("DBNAME", model).Replace("DATE",nowFormatted);
+            this.naming = naming.Replace("DATE",nowFormatted).Replace("DBNAME", model);
+            this.destination = destination.Replace("DATE",nowFormatted).Replace("DBNAME", model);
             this.dateFormat = dateFormat;
             this.retentionDays = retentionDays;
 

@@ -64,8 +64,10 @@ namespace MSBPM
             {
                 log.Warn("Connection has failed, reconnecting...");
                 // Reopens with the saved string when the connection has closed. If that also
-                // fails, ok becomes false, but this call still goes on to run the command.
+                // fails, ok becomes false and this call stops as it does without a connection.
                 Init(connStr);
+                if (!ok)
+                    throw new ArgumentException("Tried to execute SQL without connection");
             }
 
             SqlCommand cmd = new SqlCommand(sql, conn);

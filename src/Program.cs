@@ -79,6 +79,7 @@ namespace MSBPM
                     availableDatabases.Add(new DatabaseInfo(dbList.GetString(1), dbList.GetInt16(0), dbList.GetString(2)));
                 }
             }
+            dbList.Close();
             
             List<MSBPConfig> configurations = new List<MSBPConfig>();
             
@@ -160,8 +161,8 @@ namespace MSBPM
             // And now we run it all through the Manager:
             try
             {
-                // Only failures during the backup run are caught. Setup failures above end the
-                // process through Environment.Exit or an unhandled exception.
+                // A failure during the backup run is logged and ends the process with -1. Setup
+                // failures above end it through Environment.Exit or an unhandled exception.
                 Manager manager = new Manager(configurations);
                 manager.Run();
 
@@ -169,6 +170,7 @@ namespace MSBPM
             catch (Exception e)
             {
                 log.Error("Could not run the backup.", e);
+                Environment.Exit(-1);
             }
         }
 

@@ -29,6 +29,16 @@ namespace MSBPM.Tests
             return settings;
         }
 
+        private static void AddEntry(Dictionary<String, String> settings, int i, String model, String naming, String destination, String retention)
+        {
+            settings["DatabaseModelName" + i] = model;
+            settings["DatabaseBackupNaming" + i] = naming;
+            settings["DatabaseBackupDestination" + i] = destination;
+            settings["DatabaseBackupDateFormat" + i] = "yyyyMMdd";
+            settings["DatabaseBackupRetention" + i] = retention;
+            settings["DatabaseBackupCompression" + i] = "GZIP";
+        }
+
         [Theory]
         [InlineData("MSBPLocation", "/nonexistent/msbp")]
         [InlineData("DatabaseConfigCount", "two")]
@@ -62,12 +72,7 @@ namespace MSBPM.Tests
             settings["DatabaseConfigCount"] = entries.Length.ToString();
             for (int i = 1; i <= entries.Length; ++i)
             {
-                settings["DatabaseModelName" + i] = entries[i - 1];
-                settings["DatabaseBackupNaming" + i] = String.Format("entry{0}_DBNAME", i);
-                settings["DatabaseBackupDestination" + i] = Path.Combine(backups, "DBNAME");
-                settings["DatabaseBackupDateFormat" + i] = "yyyyMMdd";
-                settings["DatabaseBackupRetention" + i] = "-1";
-                settings["DatabaseBackupCompression" + i] = "GZIP";
+                AddEntry(settings, i, entries[i - 1], String.Format("entry{0}_DBNAME", i), Path.Combine(backups, "DBNAME"), "-1");
             }
 
             ProgramResult result = TestPlaces.RunProgram(settings);
@@ -87,6 +92,21 @@ namespace MSBPM.Tests
                 .ToArray();
             Assert.Equal(expected, backedUp);
             Assert.DoesNotContain("tempdb", result.Output);
+        }
+
+        [Fact]
+        public void FailedRunEndsWithAnErrorCode()
+        {
+            String backups = TestPlaces.NewFolder();
+            File.WriteAllText(Path.Combine(backups, "old.bak.gz"), "old");
+            Dictionary<String, String> settings = Settings(SqlServerStandIn.Password);
+            settings["DatabaseConfigCount"] = "1";
+            // A retention past the last date there is: checking the old backup throws.
+            AddEntry(settings, 1, "sales", "DBNAME", backups, "3000000");
+
+            ProgramResult result = TestPlaces.RunProgram(settings);
+
+            Assert.Equal(255, result.ExitCode);
         }
     }
 }
