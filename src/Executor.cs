@@ -25,8 +25,8 @@ namespace MSBPM
             // looks at a new folder.
             if (Directory.Exists(config.Destination))
             {
-                String[] budgs = Directory.GetFiles(config.Destination, String.Format("*.{0}",config.Extension));
-                if (budgs.Length == 0)
+                String[] backupFiles = Directory.GetFiles(config.Destination, String.Format("*.{0}",config.Extension));
+                if (backupFiles.Length == 0)
                 {
                     String warn = String.Format("There are no backups in '{0}'.",config.Destination);
                     Console.WriteLine(warn);
@@ -35,20 +35,20 @@ namespace MSBPM
                     return;
                 }
                 // otherwise...
-                foreach (String budg in budgs)
+                foreach (String backupFile in backupFiles)
                 {
                     try
                     {
-                        FileInfo budit = new FileInfo(budg);
+                        FileInfo backupFileInfo = new FileInfo(backupFile);
                         // A retention of 0 deletes every matching file older than the present
                         // moment. Negative values other than -1 push the cutoff into the future,
                         // so all matching files qualify.
-                        if (budit.CreationTime.AddDays(config.RetentionDays) < DateTime.Now)
+                        if (backupFileInfo.CreationTime.AddDays(config.RetentionDays) < DateTime.Now)
                         {
-                            String deleteMsg = String.Format("Deleting {0} for being older than {1} days", budg, config.RetentionDays);
+                            String deleteMsg = String.Format("Deleting {0} for being older than {1} days", backupFile, config.RetentionDays);
                             log.Info(deleteMsg);
                             Console.WriteLine(deleteMsg);
-                            File.Delete(budg);  
+                            File.Delete(backupFile);  
                            
                         }
                     }
