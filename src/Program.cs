@@ -55,8 +55,8 @@ namespace MSBPM
             MSSQLAccess dbConn = new MSSQLAccess(theDbHost, theDbUser, theDbPass, "master");
             if (!dbConn.isConnected())
             {
-                String errmsg = String.Format("Database connection has a problem. Please provide credentials that can SELECT over sys.sysdatabases. "
-                    +"See the log for the exact error message. Bailing out...");
+                String errmsg = "Database connection has a problem. Please provide credentials that can SELECT over sys.sysdatabases. "
+                    +"See the log for the exact error message. Bailing out...";
                 Console.Error.WriteLine(errmsg);
                 log.Fatal(errmsg);
                 Environment.Exit(-1);
