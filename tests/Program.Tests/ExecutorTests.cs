@@ -5,7 +5,7 @@ using Xunit;
 namespace MSBPM.Tests
 {
     /// <summary>
-    /// Job 5: pruning old backups before a new one.
+    /// Pruning old backups before a new one.
     /// </summary>
     public class ExecutorTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace MSBPM.Tests
 {
     /// <summary>
-    /// Job 4: planning one backup.
+    /// Planning one backup.
     /// </summary>
     public class MSBPConfigTests
     {

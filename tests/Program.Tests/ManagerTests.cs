@@ -7,7 +7,7 @@ using Xunit;
 namespace MSBPM.Tests
 {
     /// <summary>
-    /// Job 6: running the backup tool stand-in for each job and relaying what it prints.
+    /// Running the backup tool stand-in for each job and relaying what it prints.
     /// </summary>
     public class ManagerTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace MSBPM.Tests
 {
     /// <summary>
-    /// Jobs 1 to 3: the built program run as a process with its own app config.
+    /// The built program run as a process with its own app config.
     /// </summary>
     public class ProgramTests : IClassFixture<SqlServerStandIn>
     {
